@@ -52,7 +52,7 @@ public static class EsoResultMapper
             if (poly == null) continue;
             // Only Radiance-simulated polygons with a surface name are assigned; all others keep
             // their current temperature.
-            if (poly.SimulationType != SimulationType.Radiance || string.IsNullOrEmpty(poly.SurfaceName)) continue;
+            if (poly.SimulationType != SimulationType.Simulated || string.IsNullOrEmpty(poly.SurfaceName)) continue;
 
             // If several series share a surface name, the first in esoResults order wins.
             var es  = byName[poly.SurfaceName].FirstOrDefault();

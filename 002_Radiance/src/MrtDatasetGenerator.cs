@@ -1,9 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using EddySim.Core.Solver;
-using Eddy3D.Core.Weather;
-using Core.Thermal.Solar;
-using MrtEddy3D;
 
 namespace Radiance;
 

@@ -157,13 +157,13 @@ public sealed class RadianceEngine
             weaName,
             sensorCount,
             procCount,
-            reinhartCal: Fs(reinhartCal),
-            reinhartData: Fs(reinhartData),
-            relativePaths: false,
+            reinsrcCal: Fs(reinhartCal),
+            reinhartCal: Fs(reinhartData),
+            convertEpw: false,
             quality: quality,
-            skipSkyMatrices: skyCacheHit,
-            sensorChunkCount: chunkCount,
-            chunkSensorCounts: Array.ConvertAll(ranges, r => r.Count));
+            reuseSkyMatrices: skyCacheHit,
+            chunkCount: chunkCount,
+            sensorCounts: Array.ConvertAll(ranges, r => r.Count));
         // Set only after planning succeeds; it is not reset if the script later fails.
         LastChunkCount = chunkCount;
 

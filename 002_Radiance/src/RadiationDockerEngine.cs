@@ -260,13 +260,13 @@ public sealed class RadiationDockerEngine
             "weather",
             sensorCount,
             procCount,
-            reinhartCal: "Rad/output/reinsrc.cal",
-            reinhartData: _profile.DockerRadianceLib + "/reinhart.cal",
-            relativePaths: true,
+            reinsrcCal: "Rad/output/reinsrc.cal",
+            reinhartCal: _profile.DockerRadianceLib + "/reinhart.cal",
+            convertEpw: true,
             quality: quality,
-            skipSkyMatrices: skyCacheHit,
-            sensorChunkCount: chunkCount,
-            chunkSensorCounts: Array.ConvertAll(ranges, r => r.Count));
+            reuseSkyMatrices: skyCacheHit,
+            chunkCount: chunkCount,
+            sensorCounts: Array.ConvertAll(ranges, r => r.Count));
         string logText = RunInContainer(
             caseDir,
             commands,
