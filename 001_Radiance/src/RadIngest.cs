@@ -152,7 +152,7 @@ namespace Radiance
                 return (new List<RadPolygon>(), new Mesh());
 
             Mesh mesh = BuildSkyDomeMesh(obstacle.GetBoundingBox(false), subdivisions);
-            var polys = MeshToPolygons(mesh, RadiationSurfaceType.SKY, "SKY", SimulationType.MRT_POINTS);
+            var polys = MeshToPolygons(mesh, RadiationSurfaceType.Sky, "SKY", SimulationType.Ignore);
             return (polys, mesh);
         }
 
@@ -307,10 +307,8 @@ namespace Radiance
         /// </summary>
         private static double ReflFor(RadiationSurfaceType t) => t switch
         {
-            RadiationSurfaceType.WALL => 0.35,
-            RadiationSurfaceType.PERMEABLE => 0.2,
-            RadiationSurfaceType.INTERNAL_WALL => 0.2,
-            RadiationSurfaceType.INTERNAL_INTERNAL => 0.2,
+            RadiationSurfaceType.Building => 0.35,
+            RadiationSurfaceType.Vegetation => 0.2,
             _ => 0.3,
         };
 

@@ -6,7 +6,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Metafoam = global::MetaFOAM;
-using Radiance.GUI;
+using GUI;
 using Rhino.Geometry;
 
 namespace Radiance.CMP;

@@ -119,9 +119,9 @@ namespace Radiance.CMP
             // otherwise the Simulated toggle retains the ambient-temperature behavior.
             var temperatureConnected = tempTree?.DataCount > 0;
             // Connected temperature data always overrides the Simulated toggle, and each polygon
-            // is stamped HeatSourceSink again below.
-            var simType = temperatureConnected ? SimulationType.HeatSourceSink
-                : simulated ? SimulationType.External : SimulationType.Ignored;
+            // is stamped TemperatureInput again below.
+            var simType = temperatureConnected ? SimulationType.TemperatureInput
+                : simulated ? SimulationType.Simulated : SimulationType.Ambient;
 
             var combinedMesh = new Mesh();
             var polygons = new List<RadPolygon>();
@@ -156,7 +156,7 @@ namespace Radiance.CMP
 
                 for (var i = 0; i < polygons.Count; i++)
                 {
-                    polygons[i].SimulationType = SimulationType.HeatSourceSink;
+                    polygons[i].SimulationType = SimulationType.TemperatureInput;
                     polygons[i].TemperatureOverride = temperatures[i];
                 }
             }

@@ -3,7 +3,6 @@ using System.IO;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using GUI;
-using Radiance.IO;
 using Radiance.CMP;
 using Radiance.Properties;
 

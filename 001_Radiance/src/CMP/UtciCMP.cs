@@ -167,7 +167,7 @@ namespace Radiance.CMP
             var paByHour = new double[weatherHours];
             for (int hour = 0; hour < weatherHours; hour++)
                 Utci.PrecomputeHourlyBounds(airTemp[hour], relHumidity[hour],
-                    ref taClampedByHour[hour], ref paByHour[hour]);
+                    out taClampedByHour[hour], out paByHour[hour]);
 
             // Each parallel iteration writes only its own slot in these arrays, so no locking is
             // needed.

@@ -5,10 +5,8 @@ using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using Grasshopper.Kernel;
-using Radiance.Geometry;
 using Rhino.Geometry;
 using GUI;
-using GUI.GhIO;
 
 namespace Radiance.CMP
 {

@@ -3,7 +3,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
-using Radiance.GUI;
+using GUI;
 using Rhino.Geometry;
 using MetaFOAM;
 using System;
