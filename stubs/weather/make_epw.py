@@ -11,6 +11,7 @@ usage: make_epw.py OUT.epw [--lat 40.0] [--lon -105.0] [--tz -7] [--elev 1600]
 """
 import argparse
 import math
+import os
 
 DAYS = [31, 28, 31, 30, 31, 30, 31, 31, 30, 31, 30, 31]
 
@@ -85,6 +86,7 @@ def main():
                        f"{ghi:.0f}", f"{dni:.0f}", f"{dhi:.0f}", f"{ghi * 110:.0f}", f"{dni * 100:.0f}", f"{dhi * 120:.0f}", 0,
                        wdir, f"{max(0.0, wind):.1f}", total, opaque, 9999, 77777, 9, 999999999, 10, 0.1, 0, 88, 0.2, 0, 0]
                 lines.append(",".join(str(v) for v in row))
+    os.makedirs(os.path.dirname(os.path.abspath(a.out)), exist_ok=True)
     with open(a.out, "w", newline="\n") as f:
         f.write("\n".join(lines) + "\n")
 
