@@ -2,7 +2,9 @@
 // and wire the components, set inputs as a user would, solve, wait for the runs that report back,
 // and print every component's outputs and messages.
 //
-// usage: Example <weather.epw> <working folder>
+// usage: Example <weather.epw> <working folder> [--engines native|docker] [--radiance DIR] [--energyplus DIR]
+//   --engines connects MRT Settings (Radiance reflections and EnergyPlus surfaces on) and runs the
+//   engines natively or in a container; --radiance and --energyplus set where the native installs are.
 using System.Globalization;
 using System.Reflection;
 using Grasshopper;
@@ -13,11 +15,15 @@ using Rhino.Geometry;
 
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: Example <weather.epw> <working folder>");
+    Console.Error.WriteLine("usage: Example <weather.epw> <working folder> [--engines native|docker] [--radiance DIR] [--energyplus DIR]");
     return 2;
 }
 string epw = Path.GetFullPath(args[0]);
 string work = Path.GetFullPath(args[1]);
+string Option(string name) => Array.IndexOf(args, name) is int i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+string engines = Option("--engines");
+if (Option("--radiance") is string radiance) Radiance.ToolPaths.RadianceDir = Path.GetFullPath(radiance);
+if (Option("--energyplus") is string energyPlus) Radiance.ToolPaths.EnergyPlusDir = Path.GetFullPath(energyPlus);
 Directory.CreateDirectory(work);
 
 var server = Instances.ComponentServer;
@@ -62,6 +68,12 @@ Wire(sensors, "Sensors", mrt, "Sensors");
 Set(mrt, "EPW", epw);
 Set(mrt, "Working Directory", Path.Combine(work, "mrt"));
 Set(mrt, "Run", true);
+if (engines != null)
+{
+    var settings = Place("MRT Settings");
+    Wire(settings, "Settings", mrt, "Settings");
+    ((GUI.GH_DropdownParam)In(mrt, "Engine")).Select(engines == "docker" ? "Docker" : "Native");
+}
 
 var deconstruct = Place("Deconstruct MRT");
 Wire(mrt, "Result", deconstruct, "Result");

@@ -109,7 +109,7 @@ public class MrtJobTests
     }
 
     /// <summary>A ground square, a 10 m cube, one sensor north of it (in its shadow) and one south.</summary>
-    internal static (Host Host, GH_Component Mrt, string WorkDir) MrtScene(GH_Component settings = null)
+    internal static (Host Host, GH_Component Mrt, string WorkDir) MrtScene()
     {
         var host = new Host();
         var ground = host.Place("MRT Surface");
@@ -129,7 +129,6 @@ public class MrtJobTests
         Set(mrt, "EPW", TestData.Epw);
         Set(mrt, "Working Directory", work);
         Set(mrt, "Run", true);
-        if (settings != null) Wire(settings, "Settings", mrt, "Settings");
         return (host, mrt, work);
     }
 
