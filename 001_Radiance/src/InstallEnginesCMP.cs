@@ -107,12 +107,12 @@ namespace Radiance
 
             if (installRadiance)
             {
-                logs += InstallRadiance();
+                logs += ToolInstaller.InstallRadiance();
                 ResetToggle("Install Radiance");
             }
             if (installEnergyPlus)
             {
-                logs += InstallEnergyPlus();
+                logs += ToolInstaller.InstallEnergyPlus();
                 ResetToggle("Install EnergyPlus");
             }
             if (installFluidX3D)

@@ -16,7 +16,7 @@ public static class ToolPaths
     public static string InstallDir { get; } = Path.Combine(
         Environment.GetFolderPath(IsWindows
             ? Environment.SpecialFolder.LocalApplicationData
-            : Environment.SpecialFolder.ApplicationData),
+            : Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "Eddy3D");
 
     public const string RadianceReleaseTag = "rad6R0P2";
