@@ -464,6 +464,11 @@ namespace Grasshopper.Kernel
                     case bool b: c.SetBoolean("Boolean", b); break;
                     case Rhino.Geometry.Point3d p: c.SetString("Point", p.ToString()); break;
                     case Rhino.Geometry.Vector3d v: c.SetString("Vector", v.ToString()); break;
+                    case Rhino.Geometry.Brep b: c.SetString("Brep", string.Join(";", b.Faces.Select(f => string.Join(" ", f.Corners.Select(p => p.ToString()))))); break;
+                    case Rhino.Geometry.Mesh m:
+                        c.SetString("MeshVertices", string.Join(" ", m.Vertices.Select(p => ((Rhino.Geometry.Point3d)p).ToString())));
+                        c.SetString("MeshFaces", string.Join(" ", m.Faces.Select(f => $"{f.A},{f.B},{f.C},{f.D}")));
+                        break;
                     default: continue;
                 }
                 n++;
@@ -479,7 +484,12 @@ namespace Grasshopper.Kernel
             for (int i = 0; i < chunk.GetInt32("PersistentCount"); i++)
             {
                 var c = chunk.FindChunk("persistent", i);
+                static Rhino.Geometry.Point3d[] Points(string s) => s.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                    .Select(p => Xyz(p)).Select(x => new Rhino.Geometry.Point3d(x[0], x[1], x[2])).ToArray();
                 object value =
+                    c.ItemExists("Brep") ? Rhino.Geometry.Brep.FromCorners(c.GetString("Brep").Split(';').Select(Points)) :
+                    c.ItemExists("MeshVertices") ? Rhino.Geometry.Mesh.FromLists(Points(c.GetString("MeshVertices")),
+                        c.GetString("MeshFaces").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(f => f.Split(',').Select(int.Parse).ToArray())) :
                     c.ItemExists("Number") ? c.GetDouble("Number") :
                     c.ItemExists("Integer") ? c.GetInt32("Integer") :
                     c.ItemExists("Text") ? c.GetString("Text") :

@@ -48,6 +48,14 @@ namespace Rhino.Geometry
             Normals.Items.Clear();
         }
 
+        internal static Mesh FromLists(IEnumerable<Point3d> vertices, IEnumerable<int[]> faces)
+        {
+            var m = new Mesh();
+            foreach (var v in vertices) m.Vertices.Add(v);
+            foreach (var f in faces) m.Faces.Items.Add(new MeshFace(f[0], f[1], f[2], f[3]));
+            return m;
+        }
+
         /// <summary>Drops faces that name missing vertices and vertices no face uses.</summary>
         public bool Compact()
         {
@@ -269,6 +277,8 @@ namespace Rhino.Geometry
                 new[] { P(0, 1, 0), P(0, 0, 0), P(0, 0, 1), P(0, 1, 1) },
                 new[] { P(1, 0, 0), P(1, 1, 0), P(1, 1, 1), P(1, 0, 1) });
         }
+
+        internal static Brep FromCorners(IEnumerable<Point3d[]> faces) => FromFaces(faces.ToArray());
 
         private static Brep FromFaces(params Point3d[][] faces)
         {
