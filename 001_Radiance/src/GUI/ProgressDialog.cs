@@ -64,6 +64,16 @@ namespace GUI
             Exception error = t.Exception?.InnerException;
             while (error is AggregateException agg && agg.InnerException != null) error = agg.InnerException;
             bool canceled = t.IsCanceled || error is OperationCanceledException || (_cts.IsCancellationRequested && error == null);
+            lock (_pending)
+            {
+                // The dialog had opened at the delay even if nothing was written after it.
+                if (!_visible && _clock.Elapsed.TotalMilliseconds >= _delayMs)
+                {
+                    _visible = true;
+                    foreach (string earlier in _pending) Host($"[{Title}] {earlier}");
+                }
+                _pending.Clear();
+            }
             if (_visible) Host($"[{Title}] {(canceled ? "canceled" : error != null ? "failed: " + error.Message : "done")}");
             _onCompleted(canceled, canceled ? null : error);
         }
