@@ -15,6 +15,7 @@ public class EngineJobTests
     private static (GH_Component Mrt, GH_Component Ground, string Work) Run(bool radiance, bool energyPlus, string engine = "Native",
         string parallelize = null, string radianceDir = null, string energyPlusDir = null, string path = null)
     {
+        _ = TestData.Epw;
         string oldRad = ToolPaths.RadianceDir, oldEp = ToolPaths.EnergyPlusDir, oldPath = Environment.GetEnvironmentVariable("PATH");
         try
         {
@@ -111,7 +112,10 @@ public class EngineJobTests
         var (noEnergyPlus, _, _) = Run(radiance: false, energyPlus: true, energyPlusDir: Path.Combine(TestData.NewDir(), "none"));
         Assert.Contains(Errors(noEnergyPlus), m => m.Contains("but EnergyPlus is not available: EnergyPlus 26.1.0 not found"));
 
-        var (noDocker, _, _) = Run(radiance: true, energyPlus: false, engine: "Docker", path: TestData.NewDir());
+        // PATH without the folders that hold a container engine.
+        string noEngine = string.Join(Path.PathSeparator, Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)
+            .Where(d => !File.Exists(Path.Combine(d, "docker")) && !File.Exists(Path.Combine(d, "podman"))));
+        var (noDocker, _, _) = Run(radiance: true, energyPlus: false, engine: "Docker", path: noEngine);
         Assert.Contains("MRT run failed: Docker engine selected for Radiance but Docker is not available: No container engine found. Install Docker Desktop or Podman.", Errors(noDocker));
     }
 }

@@ -54,8 +54,10 @@ internal sealed class Host
     {
         string path = Path.Combine(TestData.NewDir(), "doc.ghx");
         Doc.SaveToFile(path);
-        Doc = GH_Document.OpenFromFile(path);
+        Open(path);
     }
+
+    public void Open(string path) => Doc = GH_Document.OpenFromFile(path);
 
     public static List<T> Values<T>(GH_Component c, string output) =>
         Out(c, output).VolatileData.AllData(false).Select(g => GH_Convert.TryCast(g, out T v) ? v : default).ToList();

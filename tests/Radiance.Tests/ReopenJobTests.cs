@@ -102,7 +102,7 @@ public class ReopenJobTests
         string path = Path.Combine(TestData.NewDir(), "old.ghx");
         archive.WriteToFile(path);
         var host = new Host();
-        typeof(Host).GetProperty(nameof(Host.Doc))!.SetValue(host, GH_Document.OpenFromFile(path));
+        host.Open(path);
         return host;
     }
 
