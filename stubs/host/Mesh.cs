@@ -484,9 +484,11 @@ namespace Rhino.Geometry.Collections
             return true;
         }
 
-        internal void Negate()
+        internal void Negate() => Negate(Items);
+
+        internal static void Negate(List<Vector3f> normals)
         {
-            for (int i = 0; i < Items.Count; i++) Items[i] = new Vector3f(-Items[i].X, -Items[i].Y, -Items[i].Z);
+            for (int i = 0; i < normals.Count; i++) normals[i] = new Vector3f(-normals[i].X, -normals[i].Y, -normals[i].Z);
         }
     }
 
@@ -516,10 +518,7 @@ namespace Rhino.Geometry.Collections
             return true;
         }
 
-        internal void Negate()
-        {
-            for (int i = 0; i < Items.Count; i++) Items[i] = new Vector3f(-Items[i].X, -Items[i].Y, -Items[i].Z);
-        }
+        internal void Negate() => MeshFaceNormalList.Negate(Items);
     }
 
     public class MeshVertexColorList
