@@ -103,11 +103,6 @@ namespace Grasshopper
         private readonly List<GH_Path> _paths = new();
         private readonly List<List<T>> _branches = new();
 
-        public int BranchCount => _paths.Count;
-        public int DataCount => _branches.Sum(b => b.Count);
-        public IList<GH_Path> Paths => _paths;
-        public List<T> Branch(int index) => _branches[index];
-
         private List<T> EnsurePath(GH_Path path)
         {
             int i = _paths.IndexOf(path);

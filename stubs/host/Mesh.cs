@@ -252,14 +252,6 @@ namespace Rhino.Geometry
 
         public override BoundingBox GetBoundingBox(bool accurate) => new(FaceList.SelectMany(f => f.Corners));
 
-        /// <summary>The point of the Brep nearest to <paramref name="point"/>.</summary>
-        public Point3d ClosestPoint(Point3d point)
-        {
-            var m = new Mesh();
-            foreach (var mesh in Mesh.CreateFromBrep(this, null)) m.Append(mesh);
-            return m.ClosestPoint(point);
-        }
-
         /// <summary>A single planar face through three or four corners, in that order.</summary>
         public static Brep CreateFromCornerPoints(Point3d a, Point3d b, Point3d c, Point3d d, double tolerance) => FromFaces(new[] { a, b, c, d });
 
