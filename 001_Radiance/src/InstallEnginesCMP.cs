@@ -39,10 +39,9 @@ namespace Radiance
               return null;
             }
 
-            using (var ms = new MemoryStream(imageBytes))
-            {
-              return new System.Drawing.Bitmap(ms);
-            }
+            // The bitmap reads from the stream for its whole life, so the stream stays open.
+            var ms = new MemoryStream(imageBytes);
+            return new System.Drawing.Bitmap(ms);
           }
         }
 
@@ -135,15 +134,17 @@ namespace Radiance
 
             string extractDir = Path.Combine(ToolPaths.InstallDir, ToolPaths.RadianceFolderName);
 
+            // The earlier install is replaced only once the new one is extracted beside it.
+            string stagingDir = extractDir + ".new";
+
             try
             {
                 Directory.CreateDirectory(ToolPaths.InstallDir);
 
-                if (Directory.Exists(extractDir))
+                if (Directory.Exists(stagingDir))
                 {
-                    Directory.Delete(extractDir, true);
+                    Directory.Delete(stagingDir, true);
                 }
-                Directory.CreateDirectory(extractDir);
 
                 using (var client = new WebClient())
                 {
@@ -151,7 +152,12 @@ namespace Radiance
                     client.DownloadFile(url, tempZip);
                 }
 
-                ZipFile.ExtractToDirectory(tempZip, extractDir);
+                ZipFile.ExtractToDirectory(tempZip, stagingDir);
+                if (Directory.Exists(extractDir))
+                {
+                    Directory.Delete(extractDir, true);
+                }
+                Directory.Move(stagingDir, extractDir);
 
                 if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
@@ -166,13 +172,15 @@ namespace Radiance
                     }
                 }
 
-                try { File.Delete(tempZip); } catch { }
-
                 return $"Radiance installed to {extractDir}.\n";
             }
             catch (Exception ex)
             {
                 return $"Error installing Radiance: {ex.Message}\n";
+            }
+            finally
+            {
+                try { File.Delete(tempZip); } catch { }
             }
         }
 

@@ -99,7 +99,7 @@ namespace Radiance
             }
 
             ct.ThrowIfCancellationRequested();
-            if (settings.ComputeSurfaceTemperatureEnergyPlus && !string.IsNullOrWhiteSpace(workDir) && !string.IsNullOrWhiteSpace(epwPath))
+            if (settings.ComputeSurfaceTemperatureEnergyPlus)
             {
                 log.Stage("Computing surface temperatures (EnergyPlus)", 70, 82);
                 RunEnergyPlusThermal(surfaces, polys, settings, workDir, epwPath, log, ct);
@@ -236,6 +236,10 @@ namespace Radiance
             MrtRunLog log,
             CancellationToken ct = default)
         {
+            if (string.IsNullOrWhiteSpace(workDir))
+                throw new InvalidOperationException("EnergyPlus surface temperatures are enabled but no work folder was supplied.");
+            if (string.IsNullOrWhiteSpace(epwPath))
+                throw new InvalidOperationException("EnergyPlus surface temperatures are enabled but no EPW was supplied.");
             log.Detail("collapsing shading geometry");
             var shading = BuildShadingPolygons(surfaces, settings.SmallFaceCutoff);
             log.Detail($"{shading?.Count ?? 0:N0} shading polygons " +

@@ -140,6 +140,8 @@ namespace Radiance
                 // patches.
                 if (sub.GetArea() < 0.1) continue;
                 var partials = Mesh.CreateFromBrep(sub, mp);
+                // A face that fails to mesh yields null and is skipped.
+                if (partials == null) continue;
                 foreach (var p in partials) m.Append(p);
             }
             return m;
@@ -373,9 +375,10 @@ namespace Radiance
                 if (specification != null &&
                     !string.IsNullOrWhiteSpace(specification.RadianceMaterial))
                 {
-                    // A user-supplied definition is written verbatim, so it must declare a
-                    // material named mat_s{i} for the polygons below to refer to it.
-                    material = $"mat_s{i}";
+                    // A user-supplied definition is written verbatim, once per name, and the
+                    // polygons below refer to the name it declares (its third word).
+                    material = specification.RadianceMaterial!.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+                        .ElementAtOrDefault(2) ?? $"mat_s{i}";
                     if (declaredMaterials.Add(material))
                         scene.Append(specification.RadianceMaterial!.Trim()).Append("\n\n");
                 }

@@ -47,6 +47,11 @@ public class ComfortJobTests
         double lifted = 2.0 * Math.Log(1000.0) / Math.Log(180.0);
         Assert.Equal(Utci.CalcCorrectBounds(20, 50, lifted, 70), ((GH_Number)tree.Branches[1][5000]).Value, 3);
         Assert.EndsWith("Probes × Hours", utci.Message);
+
+        // One probe's year as a single branch of 8760 values is not a snapshot of 8760 probes.
+        SetTree(utci, "MRT", new[] { hot.Select(v => (double)v) });
+        host.Solve();
+        Assert.Equal(new[] { 4380 }, Values<int>(utci, "Comfort Hours"));
     }
 
     [Fact]

@@ -109,8 +109,13 @@ public class EngineJobTests
         var (noRadiance, _, _) = Run(radiance: true, energyPlus: false, radianceDir: TestData.NewDir());
         Assert.Contains(Errors(noRadiance), m => m.StartsWith("MRT run failed: Radiance reflections/diffuse radiation is enabled but Radiance is not available: Radiance binaries not found"));
 
-        var (noEnergyPlus, _, _) = Run(radiance: false, energyPlus: true, energyPlusDir: Path.Combine(TestData.NewDir(), "none"));
+        var (noEnergyPlus, ground, _) = Run(radiance: false, energyPlus: true, energyPlusDir: Path.Combine(TestData.NewDir(), "none"));
         Assert.Contains(Errors(noEnergyPlus), m => m.Contains("but EnergyPlus is not available: EnergyPlus 26.1.0 not found"));
+        // The core run refuses EnergyPlus without a work folder rather than use ambient temperatures.
+        var probe = new RadProbe { Point = new Vec3(0, -10, 1.1), Normal = new Vec3(0, 0, 1) };
+        var noWorkDir = Assert.Throws<InvalidOperationException>(() => MrtAnalysis.Run(new[] { Value<MrtSurface>(ground, "Surface") }, new[] { probe },
+            new Weather(TestData.Epw), new MrtSettings { ComputeReflectionsAndDiffuseRadiation = false }, null, TestData.Epw));
+        Assert.Equal("EnergyPlus surface temperatures are enabled but no work folder was supplied.", noWorkDir.Message);
 
         // PATH without the folders that hold a container engine.
         string noEngine = string.Join(Path.PathSeparator, Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)

@@ -84,6 +84,21 @@ public class MrtJobTests
         Assert.Equal(1.0, m.Reflectance);
         Assert.Equal(0.95, m.Emissivity);
         Assert.StartsWith("void plastic leaf", m.RadianceMaterial);
+
+        // Two surfaces sharing the material declare it once in the Radiance scene, and their polygons name it.
+        var surfaces = new[] { 0, 20 }.Select(x =>
+        {
+            var surface = host.Place("MRT Surface");
+            Set(surface, "Geometry", Brep.CreateFromCornerPoints(new Point3d(x, 0, 0), new Point3d(x + 5, 0, 0), new Point3d(x + 5, 5, 0), new Point3d(x, 5, 0), 0.01));
+            Wire(tree, "Material", surface, "Material");
+            return surface;
+        }).ToList();
+        host.Solve();
+        string dir = TestData.NewDir();
+        RadIngest.WriteSceneFiles(surfaces.Select(s => Value<MrtSurface>(s, "Surface")).ToList(), dir);
+        string scene = File.ReadAllText(Path.Combine(dir, "scene.rad"));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(scene, "void plastic leaf"));
+        Assert.Contains("leaf polygon s1_0", scene);
     }
 
     [Fact]

@@ -141,7 +141,8 @@ namespace Radiance.CMP
 
                 var data = Resources.Eddy_MRT_System;
                 if (data == null) return null;
-                using var ms = new MemoryStream(data);
+                // The bitmap reads from the stream for its whole life, so the stream stays open.
+                var ms = new MemoryStream(data);
                 return new Bitmap(ms);
             }
         }

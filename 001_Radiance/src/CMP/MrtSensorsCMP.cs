@@ -31,7 +31,8 @@ namespace Radiance.CMP
                 if (icon is not null) return icon;
                 var bytes = Properties.Resources.Eddy_SensorFromMesh;
                 if (bytes is null) return null;
-                using var stream = new System.IO.MemoryStream(bytes);
+                // The bitmap reads from the stream for its whole life, so the stream stays open.
+                var stream = new System.IO.MemoryStream(bytes);
                 return new System.Drawing.Bitmap(stream);
             }
         }

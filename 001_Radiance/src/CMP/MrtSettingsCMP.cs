@@ -84,7 +84,8 @@ namespace Radiance.CMP
                 if (icon is not null) return icon;
                 var bytes = Properties.Resources.Eddy_MRT_Sim_Settings;
                 if (bytes is null) return null;
-                using var stream = new System.IO.MemoryStream(bytes);
+                // The bitmap reads from the stream for its whole life, so the stream stays open.
+                var stream = new System.IO.MemoryStream(bytes);
                 return new System.Drawing.Bitmap(stream);
             }
         }
@@ -217,8 +218,8 @@ namespace Radiance.CMP
                     "Parallelize is off — the Radiance matrix multiplies run in a single process. On a large sensor grid that is several times slower, " +
                     "and the results are identical either way.");
 
-            // The patch count here comes from the unclamped parsed level, while the settings
-            // object holds the clamped one.
+            // FromName and PatchCount both clamp, so the patch count is that of the level the
+            // settings object holds.
             Message = useRad
                 ? $"{MrtQualityPresets.Name(quality)} · {SkyDomeLevels.PatchCount(SkyDomeLevels.FromName(skyDiv)):N0} patches"
                 : $"raycast · {SkyDomeLevels.PatchCount(SkyDomeLevels.FromName(skyDiv)):N0} patches";

@@ -40,7 +40,8 @@ namespace Radiance.CMP
                 if (pro != null) return pro;
                 byte[] imgB = Resources.Eddy_SurfaceTempMaterial;
                 if (imgB == null) return null;
-                using MemoryStream stream = new MemoryStream(imgB);
+                // The bitmap reads from the stream for its whole life, so the stream stays open.
+                MemoryStream stream = new MemoryStream(imgB);
                 return new Bitmap(stream);
             }
         }

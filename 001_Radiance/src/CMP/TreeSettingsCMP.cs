@@ -25,7 +25,8 @@ namespace Radiance.CMP
                 if (pro != null) return pro;
                 byte[] imgB = Resources.Eddy_MRT_Tree_Settings;
                 if (imgB == null) return null;
-                using MemoryStream stream = new MemoryStream(imgB);
+                // The bitmap reads from the stream for its whole life, so the stream stays open.
+                MemoryStream stream = new MemoryStream(imgB);
                 return new System.Drawing.Bitmap(stream);
             }
         }

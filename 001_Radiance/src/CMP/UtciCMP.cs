@@ -41,7 +41,8 @@ namespace Radiance.CMP
                 if (GUI.Eddy3DIcons.For(Name) is Bitmap eddy3dIcon) return eddy3dIcon;
                 var bytes = Properties.Resources.Eddy_calUTCI;
                 if (bytes is null) return null;
-                using var ms = new System.IO.MemoryStream(bytes);
+                // The bitmap reads from the stream for its whole life, so the stream stays open.
+                var ms = new System.IO.MemoryStream(bytes);
                 return new System.Drawing.Bitmap(ms);
             }
         }
@@ -102,9 +103,10 @@ namespace Radiance.CMP
 
             // Spatial snapshot: a single MRT branch with one value per probe and exactly as many
             // Air Temperature / Relative Humidity values as probes, so each probe is paired with
-            // its own weather value.
+            // its own weather value. A full year of weather makes that branch one probe's year.
             if (mrtResult == null && mrtTree.PathCount == 1 && mrtTree.Branches[0].Count > 1
-                && airTemp.Count == mrtTree.Branches[0].Count && relHumidity.Count == airTemp.Count)
+                && airTemp.Count == mrtTree.Branches[0].Count && relHumidity.Count == airTemp.Count
+                && airTemp.Count < HoursPerYear)
             {
                 SolveSpatialSnapshot(da, mrtTree.Branches[0], windTree, windField, airTemp, relHumidity, transpose);
                 return;

@@ -11,7 +11,8 @@ namespace GUI
         /// <summary>The icon shipped for that component name, or null when none ships.</summary>
         public static Bitmap For(string componentName)
         {
-            using Stream stream = typeof(Eddy3DIcons).Assembly.GetManifestResourceStream($"GUI.Icons.{componentName}.png");
+            // The bitmap reads from the stream for its whole life, so the stream stays open.
+            Stream stream = typeof(Eddy3DIcons).Assembly.GetManifestResourceStream($"GUI.Icons.{componentName}.png");
             return stream == null ? null : new Bitmap(stream);
         }
     }
