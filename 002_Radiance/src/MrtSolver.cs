@@ -40,8 +40,8 @@ public static class MrtSolver
         for (int hour = 0; hour < HoursPerYear; hour++)
         {
             solarGeometry.HourOfYear_To_MDH(hour, ref day, ref month, ref hourOfDay);
-            // sunPositions must have an entry at every day*24+hourOfDay produced here, or the
-            // cosine lookup throws.
+            // The first ref receives the month (0-11), so day*24+hourOfDay is month*24+hour: one
+            // of the 12 x 24 monthly sun vectors, which sunPositions must hold.
             hourToSunIdx[hour] = day * 24 + hourOfDay;
         }
 

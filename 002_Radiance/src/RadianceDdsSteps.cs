@@ -78,7 +78,7 @@ public static class RadianceDdsSteps
             steps.Add(
                 "{ "
                 + $"gendaymtx -m 1 -O1 {Q(wea)} > {Q(dirSmx)}; "
-                + $"gendaymtx -5 0.533 -m 4 -O1 {Q(wea)} > {Q("Rad/output/sunM4.smx")}; "
+                + $"gendaymtx -5 0.533 -d -m 4 -O1 {Q(wea)} > {Q("Rad/output/sunM4.smx")}; "
                 + $"gendaymtx -m 1 -O1 -d {Q(wea)} > {Q(difSmx)}; "
                 + "} &");
             steps.Add("EDDY3D_SKY_PID=$!");

@@ -19,8 +19,9 @@ public static class RadianceSkyCache
     private const string StampFile = "Rad/output/sky.stamp";
     /// <summary>
     /// This is the prefix of the stamp string, so changing it invalidates all existing stamps.
+    /// Version 2: sunM4.smx holds the sun alone (gendaymtx -d).
     /// </summary>
-    private const int StampVersion = 1;
+    private const int StampVersion = 2;
 
     /// <summary>Relative paths at stake for one weather file.</summary>
     public static string[] MatrixFiles(string weaName) => new[]
@@ -31,7 +32,7 @@ public static class RadianceSkyCache
     };
 
     /// <summary>
-    /// Content stamp for an EPW: "1:&lt;sha256&gt;", or null on any I/O failure
+    /// Content stamp for an EPW: "2:&lt;sha256&gt;", or null on any I/O failure
     /// (unreadable file → no caching, and the run proceeds exactly as before).
     /// </summary>
     public static string? Stamp(string epwPath)

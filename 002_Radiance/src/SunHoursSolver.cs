@@ -98,8 +98,11 @@ public static class SunHoursSolver
         double totalHours = distinctTotal.Sum();
         long rays = 0;
 
+        // Daylight counts every non-zero sun vector's hours, merged or not; the rest are night.
+        int daylightHours = (int)Math.Round(totalHours);
+        int nightHours = (int)Math.Round(sunVectors.Count * hoursPerStep - totalHours);
         if (distinctDirs.Count == 0 || points.Count == 0)
-            return new SunHoursResult { SunlitHours = hours, SunlitFraction = fraction, DaylightHours = 0, NightHours = sunVectors.Count, RaysTraced = 0 };
+            return new SunHoursResult { SunlitHours = hours, SunlitFraction = fraction, DaylightHours = daylightHours, NightHours = nightHours, RaysTraced = 0 };
 
         var dirArray = new Vec3[distinctDirs.Count];
         var weightArray = new double[distinctDirs.Count];
@@ -139,8 +142,8 @@ public static class SunHoursSolver
         {
             SunlitHours = hours,
             SunlitFraction = fraction,
-            DaylightHours = distinctDirs.Count,
-            NightHours = sunVectors.Count - distinctDirs.Count,
+            DaylightHours = daylightHours,
+            NightHours = nightHours,
             RaysTraced = rays,
         };
     }

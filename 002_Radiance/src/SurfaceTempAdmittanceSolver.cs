@@ -116,7 +116,7 @@ public static class SurfaceTempAdmittanceSolver
     /// <summary>
     /// The thermal transfer function of the assembly, lazily generated and memoised per
     /// (assembly, n, dt) by a stable derived key. Indices 1..n/2 carry
-    /// <c>1 / (1 + M11·R_so / M12)</c>; index 0 is zero and the last slot is forced real.
+    /// <c>1 / (1 + M11·R_so / M12)</c>; index 0 is zero and, for even n, the last slot is forced real.
     /// </summary>
     private static Complex[] TransferFunction(SurfaceTempAssembly assembly, int n, double dt)
     {
@@ -141,10 +141,10 @@ public static class SurfaceTempAdmittanceSolver
             // Only m11 and m12 enter; RSo outside the matrix closes the outer boundary.
             var yT = Complex.One /
                      (Complex.One + m11 * rso / m12);
-            // For odd n the top bin is not a true Nyquist bin, yet it is still forced real.
-            if (i == rfftLen)
+            // Only for even n is the top bin the Nyquist bin; for odd n it is a full harmonic.
+            if (i == rfftLen && n % 2 == 0)
             {
-                // The last bin of a real series' half spectrum is taken as real.
+                // The Nyquist bin of a real series' half spectrum is real.
                 yT = new Complex(yT.Real, 0.0);
             }
             tf[i] = yT;

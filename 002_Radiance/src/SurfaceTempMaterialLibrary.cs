@@ -3,8 +3,9 @@ namespace Radiance;
 /// <summary>
 /// Built-in SurfaceTemp assemblies.
 ///
-/// Each assembly lists its layers in
-/// "ground-to-inside-air" / "outside-to-inside-air" order.
+/// Each assembly lists its layers from the inside (the room side, or the deep ground) to the
+/// exposed outside surface, the order SurfaceTempAdmittanceSolver.TotalMatrix multiplies them in
+/// after R_si.
 /// </summary>
 public static class SurfaceTempMaterialLibrary
 {
@@ -47,8 +48,8 @@ public static class SurfaceTempMaterialLibrary
         => new(thickness, layer.Conductivity, layer.Density, layer.SpecificHeat);
 
     /// <summary>
-    /// Look up a built-in assembly by name. Layers are listed in
-    /// "ground-to-inside-air" or "outside-to-inside-air" order.
+    /// Look up a built-in assembly by name. Layers are listed from the inside (or the deep
+    /// ground) to the outside surface.
     /// </summary>
     public static SurfaceTempAssembly Get(string name)
     {

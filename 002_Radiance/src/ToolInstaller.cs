@@ -21,29 +21,35 @@ public static class ToolInstaller
         string tempZip = Path.Combine(Path.GetTempPath(),
             $"{Guid.NewGuid():N}-{ToolPaths.RadianceArchiveName}");
 
+        // The archive is extracted beside any earlier install, which is replaced only once the
+        // download and extraction have succeeded, so old and new files never mix.
+        string staging = target + ".new";
         try
         {
             Directory.CreateDirectory(ToolPaths.InstallDir);
-            // Any earlier install is removed first so the extracted files do not mix with old
-            // ones.
-            if (Directory.Exists(target))
-                Directory.Delete(target, true);
-            Directory.CreateDirectory(target);
+            if (Directory.Exists(staging))
+                Directory.Delete(staging, true);
 
             Download(url, tempZip);
-            ZipFile.ExtractToDirectory(tempZip, target);
+            ZipFile.ExtractToDirectory(tempZip, staging);
+            if (Directory.Exists(target))
+                Directory.Delete(target, true);
+            Directory.Move(staging, target);
             // Extraction does not keep execute bits here, so the binaries are marked executable
             // explicitly.
             if (!IsWindows)
                 ChmodExecutable(Path.Combine(target, "radiance", "bin"));
-            // Failing to remove the temporary archive does not fail the install.
-            try { File.Delete(tempZip); } catch { }
 
             return $"Radiance installed to {target}.\n";
         }
         catch (Exception ex)
         {
             return $"Error installing Radiance: {ex.Message}\n";
+        }
+        finally
+        {
+            // Failing to remove the temporary archive does not fail the install.
+            try { File.Delete(tempZip); } catch { }
         }
     }
 

@@ -80,8 +80,8 @@ public static class Utci
     /// </summary>
     public static double VapourPressure(double airTempC, double relHumidityPct)
     {
-        // The saturation formula works in kelvin, so 273.0 is added here.
-        double ta = airTempC + 273.0;
+        // The saturation formula works in kelvin.
+        double ta = airTempC + 273.15;
         double ta2 = ta * ta;
         double ta3 = ta2 * ta;
         double ta4 = ta3 * ta;

@@ -72,8 +72,8 @@ def epw2wea(argv):
 def gendaymtx(argv):
     with open(argv[-1]) as f:
         rows = [l.split() for l in f.read().splitlines()[6:] if l.strip()]
-    # -d: the sun alone; -5: the sun matrix of the direct-sun step.
-    direct_only = "-d" in argv or "-5" in argv
+    # -d: the sun alone.
+    direct_only = "-d" in argv
     # Two patches (sun, sky), one column per hour, RGB alike.
     sun = [float(r[3]) for r in rows]
     sky = [0.0 if direct_only else float(r[4]) for r in rows]

@@ -185,8 +185,9 @@ public class CoreReadersTests
 
         var result = SunHoursSolver.Solve(bvh, points, suns, normals);
 
-        Assert.Equal(2, result.DaylightHours);
-        Assert.Equal(2, result.NightHours);
+        // The two merged zenith hours are both daylight; only the zero vector is night.
+        Assert.Equal(3, result.DaylightHours);
+        Assert.Equal(1, result.NightHours);
         Assert.Equal(1, result.SunlitHours[0]); // the roof blocks the two merged zenith hours
         Assert.Equal(3, result.SunlitHours[1]);
         Assert.Equal(0, result.SunlitHours[2]); // both suns are behind a west-facing wall
