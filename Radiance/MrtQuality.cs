@@ -1,5 +1,3 @@
-using MetaFOAM;
-
 namespace Radiance;
 
 public enum MrtQuality { Draft, Fast, Standard, Accurate, High, Reference }
