@@ -36,13 +36,13 @@ public static class MrtSolver
     {
         var solarGeometry = new SolarGeometry();
         var hourToSunIdx = new int[HoursPerYear];
-        int day = 0, month = 0, hourOfDay = 0;
+        int month = 0, day = 0, hourOfDay = 0;
         for (int hour = 0; hour < HoursPerYear; hour++)
         {
-            solarGeometry.HourOfYear_To_MDH(hour, ref day, ref month, ref hourOfDay);
-            // The first ref receives the month (0-11), so day*24+hourOfDay is month*24+hour: one
-            // of the 12 x 24 monthly sun vectors, which sunPositions must hold.
-            hourToSunIdx[hour] = day * 24 + hourOfDay;
+            solarGeometry.HourOfYear_To_MDH(hour, ref month, ref day, ref hourOfDay);
+            // Month (0-11) * 24 + hour picks one of the 12 x 24 monthly sun vectors, which
+            // sunPositions must hold.
+            hourToSunIdx[hour] = month * 24 + hourOfDay;
         }
 
         // Each iteration writes only its own probe, but HitsAlongRay is called from many threads
@@ -74,8 +74,8 @@ public static class MrtSolver
 
             // Without a VFtoMaterial map or a "Sky" entry the sky view factor stays 0, so the
             // probe gets no diffuse radiation.
-            double persistence = 0.0;
-            probe.VFtoMaterial?.TryGetValue("Sky", out persistence);
+            double skyViewFactor = 0.0;
+            probe.VFtoMaterial?.TryGetValue("Sky", out skyViewFactor);
 
             for (int hour = 0; hour < HoursPerYear; hour++)
             {
@@ -84,7 +84,7 @@ public static class MrtSolver
                 // Example: DNR 800 W/m² at cosine 0.5 gives 400. DHI 100 with sky view factor 0.4
                 // gives 40. TotalRad is 440.
                 float directRad  = (float)(directNormalRad[hour]    * effectiveAngle);
-                float diffuseRad = (float)(diffuseHorizontalRad[hour] * persistence);
+                float diffuseRad = (float)(diffuseHorizontalRad[hour] * skyViewFactor);
                 probe.TotalRad[hour] = directRad + diffuseRad;
                 probe.DirRad[hour]   = directRad;
             }

@@ -109,15 +109,15 @@ public sealed class RadianceEngine
 
         RadianceAssets.WriteSkyGlow(Path.Combine(radDir, "skyglowr1.rad"), "r1");
         RadianceAssets.WriteSkyGlow(Path.Combine(radDir, "skyglowr4.rad"), "r4");
-        string reinhartCal = RadianceAssets.EnsureReinhartSourceCal(ToolPaths.RadianceLibDir, outDir);
+        string reinsrcCal = RadianceAssets.EnsureReinhartSourceCal(ToolPaths.RadianceLibDir, outDir);
 
         // One-file-missing would otherwise surface as an opaque rcontrib error
         // minutes into a chained pipeline; name the culprit up front.
-        string reinhartData = Path.Combine(ToolPaths.RadianceLibDir, "reinhart.cal");
-        if (!File.Exists(reinhartData))
+        string reinhartCal = Path.Combine(ToolPaths.RadianceLibDir, "reinhart.cal");
+        if (!File.Exists(reinhartCal))
             throw new FileNotFoundException(
-                "reinhart.cal is missing from the Radiance lib directory — the install is incomplete and rcontrib would fail mid-chain with an opaque error: " + reinhartData,
-                reinhartData);
+                "reinhart.cal is missing from the Radiance lib directory — the install is incomplete and rcontrib would fail mid-chain with an opaque error: " + reinhartCal,
+                reinhartCal);
 
         string[] required = { "scene.rad", "sceneBlack.rad", "sensors.pts" };
         foreach (string file in required)
@@ -157,8 +157,8 @@ public sealed class RadianceEngine
             weaName,
             sensorCount,
             procCount,
-            reinsrcCal: Fs(reinhartCal),
-            reinhartCal: Fs(reinhartData),
+            reinsrcCal: Fs(reinsrcCal),
+            reinhartCal: Fs(reinhartCal),
             convertEpw: false,
             quality: quality,
             reuseSkyMatrices: skyCacheHit,

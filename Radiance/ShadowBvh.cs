@@ -132,12 +132,12 @@ public sealed partial class ShadowBvh
         int root = builder.Build(0, n);
 
         // Rewrite triangle data in `idx` order so leaves are contiguous ranges.
-        _tri = new double[n * 9];
+        _tri = new double[n * TriStride];
         for (int i = 0; i < n; i++)
         {
             // The stored triangle is v0 plus the two edges, so HitTriangle does not recompute them
             // for every ray.
-            int src = idx[i] * 9, dst = i * 9;
+            int src = idx[i] * TriStride, dst = i * TriStride;
             double ax = triangleVertices[src], ay = triangleVertices[src + 1], az = triangleVertices[src + 2];
             _tri[dst + 0] = ax;
             _tri[dst + 1] = ay;
@@ -255,9 +255,9 @@ public sealed partial class ShadowBvh
         var ix = Vector128.Create((float)(ox - _cx));
         var iy = Vector128.Create((float)(oy - _cy));
         var iz = Vector128.Create((float)(oz - _cz));
-        Vector128<float> ni = Vector128.Create(ray.InvX), nii = Vector128.Create(ray.InvY), nj = Vector128.Create(ray.InvZ);
+        Vector128<float> invX = Vector128.Create(ray.InvX), invY = Vector128.Create(ray.InvY), invZ = Vector128.Create(ray.InvZ);
         // Lower limit of the slab interval; boxes entirely behind the origin are rejected.
-        var span = Vector128<float>.Zero;
+        var near = Vector128<float>.Zero;
         var far = Vector128.Create(_tMaxF);
         var slop = Vector128.Create(SlopMul);
         var adjust = Vector128.Create(_slopAdd);
@@ -270,19 +270,19 @@ public sealed partial class ShadowBvh
         {
             // Slab test of the ray against the node's four child boxes at once.
             int bb = node * 24;
-            var tx0 = (Vector128.Create<float>(_bounds, bb) - ix)*ni;
-            var tx1 = (Vector128.Create<float>(_bounds, bb + 4) - ix)*ni;
-            var ty0 = (Vector128.Create<float>(_bounds, bb + 8) - iy)*nii;
-            var ty1 = (Vector128.Create<float>(_bounds, bb + 12) - iy)*nii;
-            var tz0 = (Vector128.Create<float>(_bounds, bb + 16) - iz)*nj;
-            var tz1 = (Vector128.Create<float>(_bounds, bb + 20) - iz)*nj;
+            var tx0 = (Vector128.Create<float>(_bounds, bb) - ix)*invX;
+            var tx1 = (Vector128.Create<float>(_bounds, bb + 4) - ix)*invX;
+            var ty0 = (Vector128.Create<float>(_bounds, bb + 8) - iy)*invY;
+            var ty1 = (Vector128.Create<float>(_bounds, bb + 12) - iy)*invY;
+            var tz0 = (Vector128.Create<float>(_bounds, bb + 16) - iz)*invZ;
+            var tz1 = (Vector128.Create<float>(_bounds, bb + 20) - iz)*invZ;
 
-            var notns = Vector128.Max(Vector128.Max(Vector128.Min(tx0, tx1), Vector128.Min(ty0, ty1)), Vector128.Max(Vector128.Min(tz0, tz1), span));
-            var notna = Vector128.Min(Vector128.Min(Vector128.Max(tx0, tx1), Vector128.Max(ty0, ty1)), Vector128.Min(Vector128.Max(tz0, tz1), far));
+            var entry = Vector128.Max(Vector128.Max(Vector128.Min(tx0, tx1), Vector128.Min(ty0, ty1)), Vector128.Max(Vector128.Min(tz0, tz1), near));
+            var exit = Vector128.Min(Vector128.Min(Vector128.Max(tx0, tx1), Vector128.Max(ty0, ty1)), Vector128.Min(Vector128.Max(tz0, tz1), far));
 
             // Bits 0..3 mark child boxes the ray enters; entry is compared to an exit widened by
             // SlopMul and _slopAdd.
-            var mask = Vector128.ExtractMostSignificantBits(Vector128.LessThanOrEqual(notns, notna*slop + adjust)) & 15u;
+            var mask = Vector128.ExtractMostSignificantBits(Vector128.LessThanOrEqual(entry, exit*slop + adjust)) & 15u;
 
             while (mask != 0)
             {
@@ -317,7 +317,7 @@ public sealed partial class ShadowBvh
     /// </summary>
     private bool HitTriangle(int t, double ox, double oy, double oz, double dx, double dy, double dz, double tMax)
     {
-        var tri = new ReadOnlySpan<double>(_tri, t*TriStride, 9);
+        var tri = new ReadOnlySpan<double>(_tri, t*TriStride, TriStride);
         // Edge 1 = V1 - V0, Edge 2 = V2 - V0
         double e1x = tri[3], e1y = tri[4], e1z = tri[5];
         double e2x = tri[6], e2y = tri[7], e2z = tri[8];

@@ -116,7 +116,7 @@ namespace Radiance
                     // NaN means the factor could not be computed, so no series is passed and the
                     // solver uses its default.
                     ConstantSeries skyView = double.IsNaN(view) ? null : new ConstantSeries(view, hours);
-                    double[] daily = SurfaceTempSolver.ComputeAnnual(
+                    double[] annual = SurfaceTempSolver.ComputeAnnual(
                         weather, tilt, azimuth, assembly, tInternal, skyView);
                     foreach (int i in members)
                     {
@@ -125,7 +125,7 @@ namespace Radiance
                         double pointView = skyViewPerPoint?[i] ?? double.NaN;
                         // Points with the same view share one array instance, not copies.
                         if (pointView.Equals(view))
-                            results[i] = daily;
+                            results[i] = annual;
                     }
                 }
             });

@@ -188,18 +188,18 @@ public static class SurfaceTempSolver
         double skyFactor = SurfaceTempIrradiance.SkyDiffuseFactor(tilt);
         double gndFactor = SurfaceTempIrradiance.GroundDiffuseFactor(tilt);
 
-        var perView = new double[n];
+        var baseSeries = new double[n];
         var perScale = new double[n];
         for (int h = 0; h < n; h++)
         {
             // Ground-reflected diffuse does not depend on sky view, so it joins the fixed base.
-            perView[h] = global.AirOnly[h] + gndFactor * global.PerGroundDiffuse[h];
+            baseSeries[h] = global.AirOnly[h] + gndFactor * global.PerGroundDiffuse[h];
             // Beam and sky diffuse are the parts later scaled by the sky-view ratio.
             perScale[h] = deltaDirectT[h] + skyFactor * global.PerSkyDiffuse[h];
         }
 
         return new SurfaceTempOrientation(
-            perView,
+            baseSeries,
             perScale,
             global.PerView,
             SurfaceTempSolar.IdealSkyViewFactor(tilt));
@@ -230,19 +230,19 @@ public static class SurfaceTempSolver
         var solAirSkyOnly = SurfaceTempSolar.SolAirTemperature(tAir, series.TSky, reflected, assembly.Absorptivity, hc);
 
         var deltaScalable = new double[n];
-        var deltaAirOnly = new double[n];
+        var deltaSkyOnly = new double[n];
         for (int h = 0; h < n; h++)
         {
             deltaScalable[h] = solAirAll[h] - solAirAirOnly[h];
             // Per unit of effective view this is the sky's longwave effect; ForSkyView multiplies
             // it by the effective view.
-            deltaAirOnly[h] = solAirSkyOnly[h] - solAirAirOnly[h];
+            deltaSkyOnly[h] = solAirSkyOnly[h] - solAirAirOnly[h];
         }
 
         return new SurfaceTempOrientation(
             SurfaceTempAdmittanceSolver.SolveSurfaceTemperature(solAirAirOnly, assembly, tInternal),
             SurfaceTempAdmittanceSolver.SolveSurfaceTemperature(deltaScalable, assembly, 0.0),
-            SurfaceTempAdmittanceSolver.SolveSurfaceTemperature(deltaAirOnly, assembly, 0.0),
+            SurfaceTempAdmittanceSolver.SolveSurfaceTemperature(deltaSkyOnly, assembly, 0.0),
             SurfaceTempSolar.IdealSkyViewFactor(tilt));
     }
 }
