@@ -5,7 +5,7 @@ using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
-using Metafoam = global::MetaFOAM;
+using MetaFOAM;
 using GUI;
 using Rhino.Geometry;
 
@@ -177,7 +177,7 @@ public class DeconstructMrtCMP : GH_BeautifulComponent
         }
 
         var points = new List<Point3d>(result.ProbeCount);
-        foreach (Metafoam.Vec3 p in result.Points)
+        foreach (Vec3 p in result.Points)
         {
             points.Add(new Point3d(p.X, p.Y, p.Z));
         }

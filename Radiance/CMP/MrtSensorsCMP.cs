@@ -116,16 +116,16 @@ namespace Radiance.CMP
                 p.Point += height * p.Normal;
 
             var wrapped = new List<GH_ObjectWrapper>(probes.Count);
-            var prev = new List<Point3d>(probes.Count);
+            var preview = new List<Point3d>(probes.Count);
             foreach (var p in probes)
             {
                 wrapped.Add(new GH_ObjectWrapper(p));
                 // Preview points are built from the offset probe positions, so they show where
                 // sensors actually sample, not the raw input.
-                prev.Add(new Point3d(p.Point.X, p.Point.Y, p.Point.Z));
+                preview.Add(new Point3d(p.Point.X, p.Point.Y, p.Point.Z));
             }
             da.SetDataList(0, wrapped);
-            da.SetDataList(1, prev);
+            da.SetDataList(1, preview);
         }
     }
 }

@@ -100,8 +100,8 @@ namespace Radiance.CMP
             da.GetData(3, ref patchSize);
             object? matObj = null;
             da.GetData(4, ref matObj);
-            if (matObj is GH_ObjectWrapper mogSrf) matObj = mogSrf.Value;
-            var rock = matObj as RadMaterial;
+            if (matObj is GH_ObjectWrapper wrapper) matObj = wrapper.Value;
+            var material = matObj as RadMaterial;
             var tempTree = default(GH_Structure<GH_Number>?);
             da.GetDataTree(5, out tempTree);
             var temperaturePoints = new List<Point3d>();
@@ -143,7 +143,7 @@ namespace Radiance.CMP
 
             // Material reflectance replaces the per-polygon default only when the material
             // supplies one. Polygons keep theirs otherwise.
-            if (rock?.Reflectance is { } reflectance)
+            if (material?.Reflectance is { } reflectance)
                 foreach (var polygon in polygons) polygon.refl = reflectance;
 
             if (temperatureConnected)
@@ -162,7 +162,7 @@ namespace Radiance.CMP
                 }
             }
 
-            var surface = new MrtSurface(polygons, combinedMesh, type) { Material = rock };
+            var surface = new MrtSurface(polygons, combinedMesh, type) { Material = material };
             da.SetData(0, new GH_ObjectWrapper(surface));
             da.SetData(1, combinedMesh);
         }

@@ -38,8 +38,8 @@ namespace Radiance.CMP
                 var bitmap = GUI.Eddy3DIcons.For(Name);
                 if (bitmap != null) return bitmap;
                 // A sun over a low building with draped shadow.
-                var tmp = new System.Drawing.Bitmap(24, 24);
-                using (var g = System.Drawing.Graphics.FromImage(tmp))
+                var icon = new System.Drawing.Bitmap(24, 24);
+                using (var g = System.Drawing.Graphics.FromImage(icon))
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                     g.Clear(System.Drawing.Color.Transparent);
@@ -57,7 +57,7 @@ namespace Radiance.CMP
                             new System.Drawing.Point(21, 21), new System.Drawing.Point(5, 21),
                         });
                 }
-                return tmp;
+                return icon;
             }
         }
 

@@ -94,12 +94,12 @@ namespace Radiance.CMP
         {
             get
             {
-                Bitmap pro = Eddy3DIcons.For(this.Name);
-                if (pro != null) return pro;
-                byte[] imgB = Resources.Eddy_SurfaceTemp;
-                if (imgB == null) return null;
+                Bitmap icon = Eddy3DIcons.For(this.Name);
+                if (icon != null) return icon;
+                byte[] bytes = Resources.Eddy_SurfaceTemp;
+                if (bytes == null) return null;
                 // The bitmap reads from the stream for its whole life, so the stream stays open.
-                MemoryStream stream = new MemoryStream(imgB);
+                MemoryStream stream = new MemoryStream(bytes);
                 return new Bitmap(stream);
             }
         }
@@ -240,19 +240,19 @@ namespace Radiance.CMP
                         : null;
                 // Counts the distinct solves before running them. For 100 points on 3 orientations
                 // this returns 3, and the remark below is raised.
-                int orientations = SurfaceTempBatch.PlannedSolveCount(tilts, azimuths, skyViews);
-                var bundles = SurfaceTempBatch.ComputeAnnual(
+                int solveCount = SurfaceTempBatch.PlannedSolveCount(tilts, azimuths, skyViews);
+                var annualByPoint = SurfaceTempBatch.ComputeAnnual(
                     weather, tilts, azimuths, inputs.Material, indoorTemp, skyViews);
                 // Fewer solves than points means shared orientations. This is a remark, not a
                 // warning.
-                if (orientations < inputs.Points.Count)
+                if (solveCount < inputs.Points.Count)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
-                        $"{inputs.Points.Count} points needed only {orientations} " +
-                        $"solve{(orientations == 1 ? "" : "s")} — they share orientations, " +
+                        $"{inputs.Points.Count} points needed only {solveCount} " +
+                        $"solve{(solveCount == 1 ? "" : "s")} — they share orientations, " +
                         "and one orientation answers every sky view on it.");
                 // The hash is stored only after the result is built. If ComputeAnnual throws, the
                 // old pair stays consistent.
-                _cachedResult = new SurfaceTempResult(bundles, inputs.Material.Name,
+                _cachedResult = new SurfaceTempResult(annualByPoint, inputs.Material.Name,
                     Path.GetFileName(inputs.EpwPath));
                 _cachedInputHash = inputs.Hash;
             }

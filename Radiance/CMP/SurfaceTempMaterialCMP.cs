@@ -36,12 +36,12 @@ namespace Radiance.CMP
         {
             get
             {
-                Bitmap pro = Eddy3DIcons.For(this.Name);
-                if (pro != null) return pro;
-                byte[] imgB = Resources.Eddy_SurfaceTempMaterial;
-                if (imgB == null) return null;
+                Bitmap icon = Eddy3DIcons.For(this.Name);
+                if (icon != null) return icon;
+                byte[] bytes = Resources.Eddy_SurfaceTempMaterial;
+                if (bytes == null) return null;
                 // The bitmap reads from the stream for its whole life, so the stream stays open.
-                MemoryStream stream = new MemoryStream(imgB);
+                MemoryStream stream = new MemoryStream(bytes);
                 return new Bitmap(stream);
             }
         }

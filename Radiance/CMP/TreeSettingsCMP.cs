@@ -21,12 +21,12 @@ namespace Radiance.CMP
         {
             get
             {
-                System.Drawing.Bitmap pro = Eddy3DIcons.For(this.Name);
-                if (pro != null) return pro;
-                byte[] imgB = Resources.Eddy_MRT_Tree_Settings;
-                if (imgB == null) return null;
+                System.Drawing.Bitmap icon = Eddy3DIcons.For(this.Name);
+                if (icon != null) return icon;
+                byte[] bytes = Resources.Eddy_MRT_Tree_Settings;
+                if (bytes == null) return null;
                 // The bitmap reads from the stream for its whole life, so the stream stays open.
-                MemoryStream stream = new MemoryStream(imgB);
+                MemoryStream stream = new MemoryStream(bytes);
                 return new System.Drawing.Bitmap(stream);
             }
         }

@@ -188,12 +188,12 @@ namespace Radiance.CMP
 
                 // The field's own series is used only if it covers every hour computed for this
                 // probe. A shorter series falls back to numeric wind or to the calm 0.5 m/s.
-                bool hasRun = hasAnnualWindField && i < windField.ProbeCount && windField.Speeds[i] != null
+                bool hasProbeWind = hasAnnualWindField && i < windField.ProbeCount && windField.Speeds[i] != null
                     && windField.Speeds[i].Length >= hours;
                 for (int hour = 0; hour < hours; hour++)
                 {
                     double mrt = field.Value(i, hour);
-                    double wind = hasRun
+                    double wind = hasProbeWind
                         ? windField.Speeds[i][hour] * windProfileMultiplier
                         : hasNumericWind ? GetNumericWind(windTree, i, hour, probeCount, weatherHours, 0.5) * windProfileMultiplier
                                          : 0.5; // calm air — stated in the runtime message further up
