@@ -191,7 +191,7 @@ namespace Radiance
             string installerExt = IsMac ? ".dmg" : ".exe";
 
             string tempInstaller = Path.Combine(Path.GetTempPath(),
-                $"EnergyPlus-26.1.0-Installer-{Guid.NewGuid():N}{installerExt}");
+                $"EnergyPlus-{ToolPaths.EnergyPlusVersion}-Installer-{Guid.NewGuid():N}{installerExt}");
 
             try
             {

@@ -130,7 +130,7 @@ namespace Radiance
         private static void ForwardEngineOutput(string line, int stageFrom, int stageTo)
         {
             if (line == null) return;
-            const string tag = "EDDY3D_PROGRESS ";
+            const string tag = RadianceDdsSteps.ProgressPrefix;
             if (line.StartsWith(tag, StringComparison.Ordinal) &&
                 double.TryParse(line.AsSpan(tag.Length), System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out var pct))
@@ -307,7 +307,7 @@ namespace Radiance
                     "EnergyPlus produced no usable surface temperatures (" + esoPath +
                     ") — check the E+ log in the Ep/ folder. A high-fidelity run must not silently continue with ambient temperatures.");
             }
-            int mapped = EsoResultMapper.Map(polys, results, "Surface Outside Face Temperature");
+            int mapped = EsoResultMapper.Map(polys, results, EsoResultMapper.SurfaceTempTag);
             log.Detail($"[EP] mapped surface temperatures to {mapped:N0}/{build.SurfaceCount:N0} polygons");
         }
 

@@ -24,7 +24,7 @@ public static class MrtQualityPresets
     };
 
     /// <summary>Clamped, so a value from a menu or an HTTP request can't fall outside the defined tiers.</summary>
-    public static MrtQuality FromIndex(int index) => (MrtQuality)Math.Max(0, Math.Min(5, index));
+    public static MrtQuality FromIndex(int index) => (MrtQuality)Math.Max(0, Math.Min((int)MrtQuality.Reference, index));
 
     /// <summary>
     /// FromName matches against these strings, so each must stay unique.

@@ -11,7 +11,7 @@ public class MrtSettings
     /// <summary>Run Radiance and EnergyPlus in a container instead of the native installs.</summary>
     public bool UseDockerEngines { get; set; }
     /// <summary>Subdivision level of the sky dome (6 × 4^level faces).</summary>
-    public int SkyDomeSubdivisions { get; set; } = 5;
+    public int SkyDomeSubdivisions { get; set; } = SkyDomeLevels.DefaultLevel;
     public MrtQuality RadianceQuality { get; set; } = MrtQuality.Standard;
     /// <summary>A <see cref="Radiance.RadianceParallelism"/> value: Auto, Off or a process count.</summary>
     public int RadianceParallelism { get; set; } = Radiance.RadianceParallelism.Auto;

@@ -62,7 +62,7 @@ namespace Radiance
                 result.Add(new RadPolygon
                 {
                     Centroid = V(mesh.Faces.GetFaceCenter(i)),
-                    Normal = V((Vector3d)n),
+                    Normal = V(n),
                     Area = area,
                     Vertices = verts,
                     refl = refl,
@@ -98,7 +98,7 @@ namespace Radiance
                 result.Add(new RadProbe
                 {
                     Point = V(mesh.Faces.GetFaceCenter(i)),
-                    Normal = V((Vector3d)n),
+                    Normal = V(n),
                     Area = area
                 });
             }
@@ -148,7 +148,7 @@ namespace Radiance
         }
 
         public static (List<RadPolygon> Polygons, Mesh DisplayMesh) BuildSkyDome(Mesh obstacle,
-                                                                                 int subdivisions = 5)
+                                                                                 int subdivisions = SkyDomeLevels.DefaultLevel)
         {
             if (obstacle == null || obstacle.Vertices.Count == 0)
                 return (new List<RadPolygon>(), new Mesh());
@@ -158,7 +158,7 @@ namespace Radiance
             return (polys, mesh);
         }
 
-        public static Mesh BuildSkyDomeMesh(BoundingBox bounds, int subdivisions = 5)
+        public static Mesh BuildSkyDomeMesh(BoundingBox bounds, int subdivisions = SkyDomeLevels.DefaultLevel)
         {
             Mesh mesh = new Mesh();
             if (!bounds.IsValid)

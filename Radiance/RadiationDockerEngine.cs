@@ -358,7 +358,7 @@ public sealed class RadiationDockerEngine
         startInfo.ArgumentList.Add("-v");
         // caseDir is passed through verbatim as the host side of the bind mount; the container
         // side is always /case.
-        startInfo.ArgumentList.Add(caseDir + ":/case");
+        startInfo.ArgumentList.Add(caseDir + ":" + ContainerMount);
         startInfo.ArgumentList.Add("-w");
         startInfo.ArgumentList.Add(ContainerMount);
         startInfo.ArgumentList.Add(image);

@@ -295,10 +295,8 @@ public sealed partial class ShadowBvh
                 if (code >= 0) { stack[depth++] = code; continue; }
 
                 int enc = ~code, start = enc >> 5, count = enc & 31;
-                int fromIncl = start, toExcl = start + count;
-
                 // Any hit in the leaf is enough for a shadow query.
-                for (int t = fromIncl; t < toExcl; t++)
+                for (int t = start; t < start + count; t++)
                 {
                     if (HitTriangle(t, ox, oy, oz, ray.Dx, ray.Dy, ray.Dz, _tMax)) return true;
                 }

@@ -21,12 +21,12 @@ public static class ToolPaths
 
     public const string RadianceReleaseTag = "rad6R0P2";
     public const string RadianceBuildId = "c1700d56";
-    public const string RadianceWindowsArchiveName = "Radiance_c1700d56_Windows.zip";
-    public const string RadianceMacOSArchiveName = "Radiance_c1700d56_OSX.zip";
-    public const string RadianceMacOSArm64ArchiveName = "Radiance_c1700d56_OSX_arm64.zip";
-    public const string RadianceWindowsFolderName = "Radiance_c1700d56_Windows";
-    public const string RadianceMacOSFolderName = "Radiance_c1700d56_OSX";
-    public const string RadianceMacOSArm64FolderName = "Radiance_c1700d56_OSX_arm64";
+    public const string RadianceWindowsArchiveName = $"Radiance_{RadianceBuildId}_Windows.zip";
+    public const string RadianceMacOSArchiveName = $"Radiance_{RadianceBuildId}_OSX.zip";
+    public const string RadianceMacOSArm64ArchiveName = $"Radiance_{RadianceBuildId}_OSX_arm64.zip";
+    public const string RadianceWindowsFolderName = $"Radiance_{RadianceBuildId}_Windows";
+    public const string RadianceMacOSFolderName = $"Radiance_{RadianceBuildId}_OSX";
+    public const string RadianceMacOSArm64FolderName = $"Radiance_{RadianceBuildId}_OSX_arm64";
     public const string EnergyPlusVersion = "26.1.0";
     public const string EnergyPlusBuildId = "6f2e40d102";
     /// <summary>
@@ -65,11 +65,9 @@ public static class ToolPaths
         {
             if (IsWindows)
                 return $"EnergyPlus-{EnergyPlusVersion}-{EnergyPlusBuildId}-Windows-{(IsArm64 ? "arm64" : "x86_64")}.exe";
-            // The macOS file names carry the version and build literally, so they must be edited
-            // along with EnergyPlusVersion and EnergyPlusBuildId.
             return IsArm64
-                ? $"EnergyPlus-26.1.0-6f2e40d102-Darwin-macOS13-arm64.dmg"
-                : $"EnergyPlus-26.1.0-6f2e40d102-Darwin-macOS12.1-x86_64.dmg";
+                ? $"EnergyPlus-{EnergyPlusVersion}-{EnergyPlusBuildId}-Darwin-macOS13-arm64.dmg"
+                : $"EnergyPlus-{EnergyPlusVersion}-{EnergyPlusBuildId}-Darwin-macOS12.1-x86_64.dmg";
         }
     }
 

@@ -113,7 +113,7 @@ namespace Radiance.CMP
                 return;
             }
 
-            int density = SkyDomeLevels.Clamp(settings?.SkyDomeSubdivisions ?? 5);
+            int density = SkyDomeLevels.Clamp(settings?.SkyDomeSubdivisions ?? SkyDomeLevels.DefaultLevel);
             // Bounds are rounded to three decimals in the key, so changes below 0.001 reuse the
             // cached dome.
             string key = $"{density}|{scene.Min.X:F3},{scene.Min.Y:F3},{scene.Min.Z:F3}|" +
@@ -449,10 +449,9 @@ namespace Radiance.CMP
                 _pendingError = null;
                 _pendingCanceled = false;
 
-                var runProbes = probes;
                 _progressDialog = new ProgressDialog(
                     cts => Task.Run(() =>
-                        MrtAnalysis.Run(surfaces, runProbes, weather, settings, targetPath, epw, cts.Token),
+                        MrtAnalysis.Run(surfaces, probes, weather, settings, targetPath, epw, cts.Token),
                         cts.Token),
                     "MRT Analysis",
                     (canceled, error) =>
@@ -464,14 +463,14 @@ namespace Radiance.CMP
                         else
                         {
                             // Wrap the solved probes for the output pin.
-                            var wrapped = new List<GH_ObjectWrapper>(runProbes.Count);
-                            for (int i = 0; i < runProbes.Count; i++)
-                                wrapped.Add(new GH_ObjectWrapper(runProbes[i]));
+                            var wrapped = new List<GH_ObjectWrapper>(probes.Count);
+                            for (int i = 0; i < probes.Count; i++)
+                                wrapped.Add(new GH_ObjectWrapper(probes[i]));
                             _cachedProbes = wrapped;
-                            _cachedResult = MrtResult.FromProbes(runProbes);
+                            _cachedResult = MrtResult.FromProbes(probes);
                             // The cache is written only after a successful run. Nothing in this
                             // class reads it back.
-                            WriteCache(cacheDir, inputHash, runProbes);
+                            WriteCache(cacheDir, inputHash, probes);
                         }
                         ExpireSolution(true);
                     }, 1000.0);

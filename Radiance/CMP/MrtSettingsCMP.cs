@@ -69,7 +69,7 @@ namespace Radiance.CMP
             get
             {
                 // Resting width is set by the widest quality name together with the largest patch count.
-                return $"{MrtQualityPresets.Name(MrtQuality.Reference)} · {SkyDomeLevels.PatchCount(8):N0} patches";
+                return $"{MrtQualityPresets.Name(MrtQuality.Reference)} · {SkyDomeLevels.PatchCount(SkyDomeLevels.MaxLevel):N0} patches";
             }
         }
 
@@ -112,7 +112,7 @@ namespace Radiance.CMP
                 SkyDomeLevels.Names(), "Sky Dome Subdivisions", "SkyDiv",
                 "Resolution of the internal MRT sky hemisphere, as a SUBDIVISION LEVEL: the dome has 6 x 4^level faces, half of them above the horizon. " +
                 "Higher levels smooth the view factors but cost time on every probe; 5 (3072 patches) is ample for MRT.",
-                this, null, SkyDomeLevels.Name(5)));
+                this, null, SkyDomeLevels.Name(SkyDomeLevels.DefaultLevel)));
             // Sky dome, quality and parallelism are optional, so documents and definitions that
             // leave them unwired still solve with the dropdown defaults.
             pManager[4].Optional = true;
@@ -176,7 +176,7 @@ namespace Radiance.CMP
             da.GetData(2, ref useEplus);
             int timeoutMin = 60;
             da.GetData(3, ref timeoutMin);
-            string skyDiv = SkyDomeLevels.Name(5);
+            string skyDiv = SkyDomeLevels.Name(SkyDomeLevels.DefaultLevel);
             da.GetData(4, ref skyDiv);
 
             // New input. Read it through the guard: a document saved before this input
