@@ -131,7 +131,7 @@ public sealed class RadianceEngine
         // example, 8 cores gives 7.
         if (procCount <= 0) procCount = Math.Max(1, Environment.ProcessorCount - 1);
 
-        // Sky-matrix cache: the *.smx/sunM4.smx the gencumulativesky stage
+        // Sky-matrix cache: the *.smx/sunM4.smx the gendaymtx stage
         // writes are pure functions of the weather, so a stamp over the EPW
         // lets the whole stage be skipped on repeat runs of the same file.
         string? stamp = RadianceSkyCache.Stamp(epwPath);

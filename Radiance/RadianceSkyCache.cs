@@ -7,7 +7,7 @@ namespace Radiance;
 
 /// <summary>
 /// Sky-matrix cache for the DDS chain. The *.smx/sunM4.smx the
-/// gencumulativesky stage writes are pure functions of the weather, so a
+/// gendaymtx stage writes are pure functions of the weather, so a
 /// content stamp over the EPW lets the whole hourly matrix stage be skipped
 /// on repeat runs of the same file.
 /// Sensor geometry does NOT participate: matrices are direction-indexed, so
